@@ -1,0 +1,146 @@
+/*
+ * Stand-in for the Scoreloop client and its server: the configuration, the client that makes
+ * request controllers, and the session of the phone's user. Every answer comes later through the
+ * dispatcher given to SetDispatcher, never inside the call; the store (Store.cs) plays the server.
+ */
+using System;
+using System.Runtime.ExceptionServices;
+using System.Windows;
+using System.Windows.Threading;
+using Scoreloop.CoreSocial.API.Model;
+
+namespace Scoreloop.CoreSocial.API
+{
+    /// <summary>
+    /// Collects the game's identity and the dispatcher that a ScoreloopClient is built from.
+    /// </summary>
+    public class ConfigurationBuilder
+    {
+        internal string GameName;
+        internal string GameId;
+        internal DependencyObject Owner;
+
+        /// <summary>
+        /// Keeps the game's name and id; the version, secret and currency are not needed here.
+        /// Nothing is checked.
+        /// </summary>
+        public void SetGame(string name, int major, int minor, string id, string secret, string currency)
+        {
+            GameName = name;
+            GameId = id;
+        }
+
+        /// <summary>
+        /// The object whose Dispatcher delivers every answer.
+        /// </summary>
+        public void SetDispatcher(DependencyObject owner)
+        {
+            Owner = owner;
+        }
+    }
+
+    public class ScoreloopClient
+    {
+        private readonly DependencyObject owner;
+
+        public ScoreloopClient(ConfigurationBuilder builder)
+        {
+            owner = builder.Owner;
+            Session = new Session();
+        }
+
+        /// <summary>
+        /// The phone user's session, shared by every controller of this client.
+        /// </summary>
+        public Session Session { get; private set; }
+
+        /// <summary>
+        /// Raised for an exception that a request met other than an unreachable store (for
+        /// example a store line that cannot be read). Without a handler the exception is thrown on.
+        /// </summary>
+        public event EventHandler<UnexpectedExceptionEventArgs> UnexpectedExceptionUnhandled;
+
+        public ISessionController CreateSessionController()
+        {
+            return new SessionController(this);
+        }
+
+        public IScoreController CreateScoreController()
+        {
+            return new ScoreController(this);
+        }
+
+        public IRankingController CreateRankingController()
+        {
+            return new RankingController(this);
+        }
+
+        public IScoresController CreateScoresController()
+        {
+            return new ScoresController(this);
+        }
+
+        public IUserController CreateUserController()
+        {
+            return new UserController(this);
+        }
+
+        internal Dispatcher Dispatcher
+        {
+            get { return owner.Dispatcher; }
+        }
+
+        internal void RaiseUnexpected(Exception exception)
+        {
+            EventHandler<UnexpectedExceptionEventArgs> handler = UnexpectedExceptionUnhandled;
+            if (handler == null)
+            {
+                ExceptionDispatchInfo.Throw(exception);
+            }
+            handler(this, new UnexpectedExceptionEventArgs(exception));
+        }
+    }
+
+    /// <summary>
+    /// The phone user's sign-in. Only ISessionController.Authenticate signs in.
+    /// </summary>
+    public class Session
+    {
+        public bool IsAuthenticated { get; private set; }
+
+        /// <summary>
+        /// The signed-in user; null before the first sign-in.
+        /// </summary>
+        public User User { get; private set; }
+
+        /// <summary>
+        /// Raised, through the dispatcher, when a sign-in succeeds.
+        /// </summary>
+        public event EventHandler<SessionEventArgs> Authenticated;
+
+        internal void SignIn(User user)
+        {
+            User = user;
+            IsAuthenticated = true;
+            EventHandler<SessionEventArgs> handler = Authenticated;
+            if (handler != null)
+            {
+                handler(this, new SessionEventArgs());
+            }
+        }
+    }
+
+    public class SessionEventArgs : EventArgs
+    {
+    }
+
+    public class UnexpectedExceptionEventArgs : EventArgs
+    {
+        public UnexpectedExceptionEventArgs(Exception exception)
+        {
+            Exception = exception;
+        }
+
+        public Exception Exception { get; private set; }
+    }
+}

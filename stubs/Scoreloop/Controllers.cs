@@ -1,0 +1,440 @@
+/*
+ * Stand-in for the Scoreloop client's request controllers: sign-in, score submission, the user's
+ * rank, the leaderboards and renaming. Each request queues its work on the client's dispatcher;
+ * there the work reads (and may write) the store, and then the controller raises its success
+ * event or RequestFailed. Nothing cancels a request, so RequestCancelled is never raised.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Net;
+using Scoreloop.CoreSocial.API.Model;
+// System.Range has the same name; the game's own files need the same alias.
+using Range = Scoreloop.CoreSocial.API.Model.Range;
+
+namespace Scoreloop.CoreSocial.API
+{
+    public interface IRequestController
+    {
+        event EventHandler<RequestControllerEventArgs<IRequestController>> RequestFailed;
+        event EventHandler<RequestControllerEventArgs<IRequestController>> RequestCancelled;
+    }
+
+    public interface ISessionController : IRequestController
+    {
+        /// <summary>
+        /// Signs the phone's user in, making the user at the phone's first sign-in; success raises
+        /// Session.Authenticated.
+        /// </summary>
+        void Authenticate();
+    }
+
+    public interface IScoreController : IRequestController
+    {
+        event EventHandler<RequestControllerEventArgs<IScoreController>> ScoreSubmitted;
+
+        /// <summary>
+        /// Makes a score to submit; nothing is sent.
+        /// </summary>
+        Score CreateScore(int result, int mode);
+
+        /// <summary>
+        /// Stores the score for the signed-in user, with the time (UTC).
+        /// </summary>
+        void Submit(Score score);
+    }
+
+    public interface IRankingController : IRequestController
+    {
+        event EventHandler<RequestControllerEventArgs<IRankingController>> RankingLoaded;
+
+        SearchList GlobalSearchList { get; }
+
+        /// <summary>
+        /// The user's best score in the mode; a score of 0 when the user has none.
+        /// </summary>
+        Score Score { get; }
+
+        /// <summary>
+        /// The place of that score among all users' best scores (1 is the top); 0 when the user has
+        /// no score.
+        /// </summary>
+        int Rank { get; }
+
+        void LoadRanking(SearchList list, int mode);
+    }
+
+    public interface IScoresController : IRequestController
+    {
+        event EventHandler<RequestControllerEventArgs<IScoresController>> ScoresLoaded;
+
+        SearchList Last24hTimeSearchList { get; }
+
+        SearchList GlobalSearchList { get; }
+
+        /// <summary>
+        /// Each user's best score in the mode, highest first, within the range asked for.
+        /// </summary>
+        IList<Score> Scores { get; }
+
+        void LoadScores(SearchList list, Range range, int mode);
+    }
+
+    public interface IUserController : IRequestController
+    {
+        event EventHandler<RequestControllerEventArgs<IUserController>> UserUpdated;
+
+        /// <summary>
+        /// Gives the signed-in user a new login and email.
+        /// </summary>
+        void Update(string login, string email);
+    }
+
+    public class RequestControllerEventArgs<T> : EventArgs
+    {
+        public RequestControllerEventArgs(T controller, Error error)
+        {
+            Controller = controller;
+            Error = error;
+        }
+
+        public T Controller { get; private set; }
+
+        /// <summary>
+        /// Why the request failed; null on success.
+        /// </summary>
+        public Error Error { get; private set; }
+    }
+
+    /// <summary>
+    /// What the controllers share: the queue of work on the dispatcher and RequestFailed. Failures:
+    ///   NotFound, detail 0: the store cannot be read or written (its folder does not exist).
+    ///   Unauthorized, detail 0: no user has signed in yet.
+    ///   UnprocessableEntity, detail 4 (LoginTaken): another user holds the login.
+    ///   UnprocessableEntity, detail 5 (LoginEmpty): the login is empty or only white space.
+    ///   UnprocessableEntity, detail 6 (NotStorable): the login or email has a tab or a line break.
+    /// </summary>
+    internal abstract class RequestController : IRequestController
+    {
+        internal const uint LoginTaken = 4;
+        internal const uint LoginEmpty = 5;
+        internal const uint NotStorable = 6;
+
+        protected readonly ScoreloopClient client;
+
+        protected RequestController(ScoreloopClient client)
+        {
+            this.client = client;
+        }
+
+        public event EventHandler<RequestControllerEventArgs<IRequestController>> RequestFailed;
+
+        public event EventHandler<RequestControllerEventArgs<IRequestController>> RequestCancelled
+        {
+            add { }
+            remove { }
+        }
+
+        /// <summary>
+        /// Queues the request on the dispatcher. There, work runs on the store and returns null for
+        /// success or the Error that refuses the request; success then runs done. An exception
+        /// other than an unreachable store goes to the client's UnexpectedExceptionUnhandled.
+        /// </summary>
+        protected void Send(Func<Store, Error> work, Action done)
+        {
+            client.Dispatcher.BeginInvoke(delegate
+            {
+                Error error;
+                try
+                {
+                    error = Store.Use(work);
+                }
+                catch (Exception exception)
+                {
+                    if (!(exception is IOException || exception is UnauthorizedAccessException))
+                    {
+                        client.RaiseUnexpected(exception);
+                        return;
+                    }
+                    error = new Error(HttpStatusCode.NotFound, 0);
+                }
+
+                if (error == null)
+                {
+                    done();
+                }
+                else if (RequestFailed != null)
+                {
+                    RequestFailed(this, new RequestControllerEventArgs<IRequestController>(this, error));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Raises a success event, whose arguments carry the controller and no error.
+        /// </summary>
+        protected void Raise<T>(EventHandler<RequestControllerEventArgs<T>> handler, T controller)
+        {
+            if (handler != null)
+            {
+                handler(this, new RequestControllerEventArgs<T>(controller, null));
+            }
+        }
+
+        /// <summary>
+        /// The store's record of the signed-in user, put back if the store has lost it; null before
+        /// the first sign-in.
+        /// </summary>
+        protected User SignedIn(Store store)
+        {
+            if (!client.Session.IsAuthenticated)
+            {
+                return null;
+            }
+            User user = store.FindDevice(client.Session.User.DeviceId);
+            if (user == null)
+            {
+                user = client.Session.User;
+                store.Users.Add(user);
+                store.Changed = true;
+            }
+            return user;
+        }
+
+        protected static Error NotSignedIn()
+        {
+            return new Error(HttpStatusCode.Unauthorized, 0);
+        }
+    }
+
+    internal class SessionController : RequestController, ISessionController
+    {
+        /// <summary>
+        /// The file in the phone's isolated store that keeps the phone's device id.
+        /// </summary>
+        private const string DeviceFile = "scoreloop-device";
+
+        public SessionController(ScoreloopClient client) : base(client)
+        {
+        }
+
+        public void Authenticate()
+        {
+            User user = null;
+            Send(delegate(Store store)
+            {
+                string deviceId = DeviceId();
+                user = store.FindDevice(deviceId);
+                if (user == null)
+                {
+                    // A first sign-in: "Player" and the start of the device id, numbered on if taken.
+                    string login = "Player" + deviceId.Substring(0, 6);
+                    for (int n = 2; store.FindLogin(login) != null; n++)
+                    {
+                        login = "Player" + deviceId.Substring(0, 6) + "-" + n;
+                    }
+                    user = new User(deviceId, login, "");
+                    store.Users.Add(user);
+                    store.Changed = true;
+                }
+                return null;
+            }, delegate
+            {
+                client.Session.SignIn(user);
+            });
+        }
+
+        /// <summary>
+        /// The phone's device id, made and kept in the phone's isolated store the first time.
+        /// </summary>
+        private static string DeviceId()
+        {
+            using (IsolatedStorageFile phone = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                Guid id;
+                if (phone.FileExists(DeviceFile))
+                {
+                    using (StreamReader reader = new StreamReader(phone.OpenFile(DeviceFile, FileMode.Open, FileAccess.Read)))
+                    {
+                        if (Guid.TryParse(reader.ReadToEnd().Trim(), out id))
+                        {
+                            return id.ToString("N");
+                        }
+                    }
+                }
+                id = Guid.NewGuid();
+                using (StreamWriter writer = new StreamWriter(phone.OpenFile(DeviceFile, FileMode.Create, FileAccess.Write)))
+                {
+                    writer.Write(id.ToString("N"));
+                }
+                return id.ToString("N");
+            }
+        }
+    }
+
+    internal class ScoreController : RequestController, IScoreController
+    {
+        public ScoreController(ScoreloopClient client) : base(client)
+        {
+        }
+
+        public event EventHandler<RequestControllerEventArgs<IScoreController>> ScoreSubmitted;
+
+        public Score CreateScore(int result, int mode)
+        {
+            return new Score(null, mode, result, DateTime.MinValue);
+        }
+
+        public void Submit(Score score)
+        {
+            Send(delegate(Store store)
+            {
+                User user = SignedIn(store);
+                if (user == null)
+                {
+                    return NotSignedIn();
+                }
+                store.Scores.Add(new Score(user, score.Mode, score.Result, DateTime.UtcNow));
+                store.Changed = true;
+                return null;
+            }, delegate
+            {
+                Raise(ScoreSubmitted, this);
+            });
+        }
+    }
+
+    internal class RankingController : RequestController, IRankingController
+    {
+        public RankingController(ScoreloopClient client) : base(client)
+        {
+        }
+
+        public event EventHandler<RequestControllerEventArgs<IRankingController>> RankingLoaded;
+
+        public SearchList GlobalSearchList
+        {
+            get { return SearchList.Global; }
+        }
+
+        public Score Score { get; private set; }
+
+        public int Rank { get; private set; }
+
+        public void LoadRanking(SearchList list, int mode)
+        {
+            Send(delegate(Store store)
+            {
+                User user = SignedIn(store);
+                if (user == null)
+                {
+                    return NotSignedIn();
+                }
+                List<Score> best = store.Best(mode, (list ?? SearchList.Global).Since());
+                Score = new Score(user, mode, 0, DateTime.MinValue);
+                Rank = 0;
+                foreach (Score score in best)
+                {
+                    if (score.User == user)
+                    {
+                        Score = score;
+                        Rank = 1;
+                    }
+                }
+                foreach (Score score in best)
+                {
+                    if (Rank > 0 && score.Result > Score.Result)
+                    {
+                        Rank++;
+                    }
+                }
+                return null;
+            }, delegate
+            {
+                Raise(RankingLoaded, this);
+            });
+        }
+    }
+
+    internal class ScoresController : RequestController, IScoresController
+    {
+        public ScoresController(ScoreloopClient client) : base(client)
+        {
+        }
+
+        public event EventHandler<RequestControllerEventArgs<IScoresController>> ScoresLoaded;
+
+        public SearchList Last24hTimeSearchList
+        {
+            get { return SearchList.Last24h; }
+        }
+
+        public SearchList GlobalSearchList
+        {
+            get { return SearchList.Global; }
+        }
+
+        public IList<Score> Scores { get; private set; }
+
+        public void LoadScores(SearchList list, Range range, int mode)
+        {
+            Send(delegate(Store store)
+            {
+                List<Score> best = store.Best(mode, (list ?? SearchList.Global).Since());
+                int offset = Math.Min(Math.Max(range.Offset, 0), best.Count);
+                int length = Math.Min(Math.Max(range.Length, 0), best.Count - offset);
+                Scores = best.GetRange(offset, length);
+                return null;
+            }, delegate
+            {
+                Raise(ScoresLoaded, this);
+            });
+        }
+    }
+
+    internal class UserController : RequestController, IUserController
+    {
+        public UserController(ScoreloopClient client) : base(client)
+        {
+        }
+
+        public event EventHandler<RequestControllerEventArgs<IUserController>> UserUpdated;
+
+        public void Update(string login, string email)
+        {
+            email = email ?? "";
+            Send(delegate(Store store)
+            {
+                if (string.IsNullOrWhiteSpace(login))
+                {
+                    return new Error(HttpStatusCode.UnprocessableEntity, LoginEmpty);
+                }
+                if (login.IndexOfAny(new char[] { '\t', '\r', '\n' }) >= 0
+                    || email.IndexOfAny(new char[] { '\t', '\r', '\n' }) >= 0)
+                {
+                    return new Error(HttpStatusCode.UnprocessableEntity, NotStorable);
+                }
+                User user = SignedIn(store);
+                if (user == null)
+                {
+                    return NotSignedIn();
+                }
+                User holder = store.FindLogin(login);
+                if (holder != null && holder != user)
+                {
+                    return new Error(HttpStatusCode.UnprocessableEntity, LoginTaken);
+                }
+                user.Login = login;
+                user.Email = email;
+                store.Changed = true;
+                return null;
+            }, delegate
+            {
+                client.Session.User.Login = login;
+                client.Session.User.Email = email;
+                Raise(UserUpdated, this);
+            });
+        }
+    }
+}
