@@ -4,7 +4,6 @@
  * dispatcher given to SetDispatcher, never inside the call; the store (Store.cs) plays the server.
  */
 using System;
-using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Windows.Threading;
 using Scoreloop.CoreSocial.API.Model;
@@ -56,7 +55,7 @@ namespace Scoreloop.CoreSocial.API
 
         /// <summary>
         /// Raised for an exception that a request met other than an unreachable store (for
-        /// example a store line that cannot be read). Without a handler the exception is thrown on.
+        /// example a store line that cannot be read).
         /// </summary>
         public event EventHandler<UnexpectedExceptionEventArgs> UnexpectedExceptionUnhandled;
 
@@ -90,14 +89,17 @@ namespace Scoreloop.CoreSocial.API
             get { return owner.Dispatcher; }
         }
 
-        internal void RaiseUnexpected(Exception exception)
+        /// <summary>
+        /// False when nothing handles the exception, so that it goes on.
+        /// </summary>
+        internal bool RaiseUnexpected(Exception exception)
         {
-            EventHandler<UnexpectedExceptionEventArgs> handler = UnexpectedExceptionUnhandled;
-            if (handler == null)
+            if (UnexpectedExceptionUnhandled == null)
             {
-                ExceptionDispatchInfo.Throw(exception);
+                return false;
             }
-            handler(this, new UnexpectedExceptionEventArgs(exception));
+            UnexpectedExceptionUnhandled(this, new UnexpectedExceptionEventArgs(exception));
+            return true;
         }
     }
 

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Net;
 using Scoreloop.CoreSocial.API.Model;
 // System.Range has the same name; the game's own files need the same alias.
@@ -109,17 +110,13 @@ namespace Scoreloop.CoreSocial.API
 
     /// <summary>
     /// What the controllers share: the queue of work on the dispatcher and RequestFailed. Failures:
-    ///   NotFound, detail 0: the store cannot be read or written (its folder does not exist).
-    ///   Unauthorized, detail 0: no user has signed in yet.
-    ///   UnprocessableEntity, detail 4 (LoginTaken): another user holds the login.
-    ///   UnprocessableEntity, detail 5 (LoginEmpty): the login is empty or only white space.
-    ///   UnprocessableEntity, detail 6 (NotStorable): the login or email has a tab or a line break.
+    /// NotFound when the store cannot be read or written (its folder does not exist);
+    /// UnprocessableEntity with detail 4 when another user holds the login, 5 when it is empty.
     /// </summary>
     internal abstract class RequestController : IRequestController
     {
         internal const uint LoginTaken = 4;
         internal const uint LoginEmpty = 5;
-        internal const uint NotStorable = 6;
 
         protected readonly ScoreloopClient client;
 
@@ -130,6 +127,9 @@ namespace Scoreloop.CoreSocial.API
 
         public event EventHandler<RequestControllerEventArgs<IRequestController>> RequestFailed;
 
+        /// <summary>
+        /// Nothing cancels a request, so this is never raised.
+        /// </summary>
         public event EventHandler<RequestControllerEventArgs<IRequestController>> RequestCancelled
         {
             add { }
@@ -138,8 +138,8 @@ namespace Scoreloop.CoreSocial.API
 
         /// <summary>
         /// Queues the request on the dispatcher. There, work runs on the store and returns null for
-        /// success or the Error that refuses the request; success then runs done. An exception
-        /// other than an unreachable store goes to the client's UnexpectedExceptionUnhandled.
+        /// success, then done runs, or the Error that refuses the request. Any other exception goes
+        /// to the client's UnexpectedExceptionUnhandled.
         /// </summary>
         protected void Send(Func<Store, Error> work, Action done)
         {
@@ -150,16 +150,14 @@ namespace Scoreloop.CoreSocial.API
                 {
                     error = Store.Use(work);
                 }
-                catch (Exception exception)
+                catch (IOException)
                 {
-                    if (!(exception is IOException || exception is UnauthorizedAccessException))
-                    {
-                        client.RaiseUnexpected(exception);
-                        return;
-                    }
                     error = new Error(HttpStatusCode.NotFound, 0);
                 }
-
+                catch (Exception exception) when (client.RaiseUnexpected(exception))
+                {
+                    return;
+                }
                 if (error == null)
                 {
                     done();
@@ -181,31 +179,6 @@ namespace Scoreloop.CoreSocial.API
                 handler(this, new RequestControllerEventArgs<T>(controller, null));
             }
         }
-
-        /// <summary>
-        /// The store's record of the signed-in user, put back if the store has lost it; null before
-        /// the first sign-in.
-        /// </summary>
-        protected User SignedIn(Store store)
-        {
-            if (!client.Session.IsAuthenticated)
-            {
-                return null;
-            }
-            User user = store.FindDevice(client.Session.User.DeviceId);
-            if (user == null)
-            {
-                user = client.Session.User;
-                store.Users.Add(user);
-                store.Changed = true;
-            }
-            return user;
-        }
-
-        protected static Error NotSignedIn()
-        {
-            return new Error(HttpStatusCode.Unauthorized, 0);
-        }
     }
 
     internal class SessionController : RequestController, ISessionController
@@ -219,6 +192,10 @@ namespace Scoreloop.CoreSocial.API
         {
         }
 
+        /// <summary>
+        /// Finds the phone's user, or makes it at the first sign-in, named "Player" and the start
+        /// of the device id.
+        /// </summary>
         public void Authenticate()
         {
             User user = null;
@@ -228,15 +205,8 @@ namespace Scoreloop.CoreSocial.API
                 user = store.FindDevice(deviceId);
                 if (user == null)
                 {
-                    // A first sign-in: "Player" and the start of the device id, numbered on if taken.
-                    string login = "Player" + deviceId.Substring(0, 6);
-                    for (int n = 2; store.FindLogin(login) != null; n++)
-                    {
-                        login = "Player" + deviceId.Substring(0, 6) + "-" + n;
-                    }
-                    user = new User(deviceId, login, "");
+                    user = new User(deviceId, "Player" + deviceId.Substring(0, 6), "");
                     store.Users.Add(user);
-                    store.Changed = true;
                 }
                 return null;
             }, delegate
@@ -250,25 +220,17 @@ namespace Scoreloop.CoreSocial.API
         /// </summary>
         private static string DeviceId()
         {
-            using (IsolatedStorageFile phone = IsolatedStorageFile.GetUserStoreForApplication())
+            IsolatedStorageFile phone = IsolatedStorageFile.GetUserStoreForApplication();
+            if (!phone.FileExists(DeviceFile))
             {
-                Guid id;
-                if (phone.FileExists(DeviceFile))
+                using (StreamWriter writer = new StreamWriter(phone.OpenFile(DeviceFile, FileMode.Create)))
                 {
-                    using (StreamReader reader = new StreamReader(phone.OpenFile(DeviceFile, FileMode.Open, FileAccess.Read)))
-                    {
-                        if (Guid.TryParse(reader.ReadToEnd().Trim(), out id))
-                        {
-                            return id.ToString("N");
-                        }
-                    }
+                    writer.Write(Guid.NewGuid().ToString("N"));
                 }
-                id = Guid.NewGuid();
-                using (StreamWriter writer = new StreamWriter(phone.OpenFile(DeviceFile, FileMode.Create, FileAccess.Write)))
-                {
-                    writer.Write(id.ToString("N"));
-                }
-                return id.ToString("N");
+            }
+            using (StreamReader reader = new StreamReader(phone.OpenFile(DeviceFile, FileMode.Open)))
+            {
+                return reader.ReadToEnd();
             }
         }
     }
@@ -290,13 +252,7 @@ namespace Scoreloop.CoreSocial.API
         {
             Send(delegate(Store store)
             {
-                User user = SignedIn(store);
-                if (user == null)
-                {
-                    return NotSignedIn();
-                }
-                store.Scores.Add(new Score(user, score.Mode, score.Result, DateTime.UtcNow));
-                store.Changed = true;
+                store.Scores.Add(new Score(store.FindDevice(client.Session.User.DeviceId), score.Mode, score.Result, DateTime.UtcNow));
                 return null;
             }, delegate
             {
@@ -322,33 +278,16 @@ namespace Scoreloop.CoreSocial.API
 
         public int Rank { get; private set; }
 
+        /// <summary>
+        /// The user's best score and its place: one more than the users whose best is higher.
+        /// </summary>
         public void LoadRanking(SearchList list, int mode)
         {
             Send(delegate(Store store)
             {
-                User user = SignedIn(store);
-                if (user == null)
-                {
-                    return NotSignedIn();
-                }
-                List<Score> best = store.Best(mode, (list ?? SearchList.Global).Since());
-                Score = new Score(user, mode, 0, DateTime.MinValue);
-                Rank = 0;
-                foreach (Score score in best)
-                {
-                    if (score.User == user)
-                    {
-                        Score = score;
-                        Rank = 1;
-                    }
-                }
-                foreach (Score score in best)
-                {
-                    if (Rank > 0 && score.Result > Score.Result)
-                    {
-                        Rank++;
-                    }
-                }
+                List<Score> best = store.Best(mode, list.Since());
+                Score = best.First(s => s.User.DeviceId == client.Session.User.DeviceId);
+                Rank = 1 + best.Count(s => s.Result > Score.Result);
                 return null;
             }, delegate
             {
@@ -381,10 +320,7 @@ namespace Scoreloop.CoreSocial.API
         {
             Send(delegate(Store store)
             {
-                List<Score> best = store.Best(mode, (list ?? SearchList.Global).Since());
-                int offset = Math.Min(Math.Max(range.Offset, 0), best.Count);
-                int length = Math.Min(Math.Max(range.Length, 0), best.Count - offset);
-                Scores = best.GetRange(offset, length);
+                Scores = store.Best(mode, list.Since()).Skip(range.Offset).Take(range.Length).ToList();
                 return null;
             }, delegate
             {
@@ -403,31 +339,19 @@ namespace Scoreloop.CoreSocial.API
 
         public void Update(string login, string email)
         {
-            email = email ?? "";
             Send(delegate(Store store)
             {
                 if (string.IsNullOrWhiteSpace(login))
                 {
                     return new Error(HttpStatusCode.UnprocessableEntity, LoginEmpty);
                 }
-                if (login.IndexOfAny(new char[] { '\t', '\r', '\n' }) >= 0
-                    || email.IndexOfAny(new char[] { '\t', '\r', '\n' }) >= 0)
-                {
-                    return new Error(HttpStatusCode.UnprocessableEntity, NotStorable);
-                }
-                User user = SignedIn(store);
-                if (user == null)
-                {
-                    return NotSignedIn();
-                }
-                User holder = store.FindLogin(login);
-                if (holder != null && holder != user)
+                User user = store.FindDevice(client.Session.User.DeviceId);
+                if (store.Users.Any(u => u.Login == login && u != user))
                 {
                     return new Error(HttpStatusCode.UnprocessableEntity, LoginTaken);
                 }
                 user.Login = login;
                 user.Email = email;
-                store.Changed = true;
                 return null;
             }, delegate
             {
