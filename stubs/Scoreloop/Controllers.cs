@@ -11,7 +11,7 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
 using Scoreloop.CoreSocial.API.Model;
-// System.Range has the same name; the game's own files need the same alias.
+// System.Range has the same name; the game's project file has the same alias.
 using Range = Scoreloop.CoreSocial.API.Model.Range;
 
 namespace Scoreloop.CoreSocial.API
@@ -53,13 +53,12 @@ namespace Scoreloop.CoreSocial.API
         SearchList GlobalSearchList { get; }
 
         /// <summary>
-        /// The user's best score in the mode; a score of 0 when the user has none.
+        /// The user's best score in the mode.
         /// </summary>
         Score Score { get; }
 
         /// <summary>
-        /// The place of that score among all users' best scores (1 is the top); 0 when the user has
-        /// no score.
+        /// The place of that score among all users' best scores (1 is the top).
         /// </summary>
         int Rank { get; }
 

@@ -20,8 +20,6 @@ namespace System.Windows.Input
     public enum Key
     {
         None,
-        Back,
-        Enter,
-        Space
+        Enter
     }
 }
