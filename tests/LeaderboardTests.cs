@@ -137,11 +137,7 @@ namespace Tests
         /// </summary>
         private static Phone StartSecondPhone(out string screen)
         {
-            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
-            foreach (string file in store.GetFileNames())
-            {
-                store.DeleteFile(file);
-            }
+            Phones.EmptyStore();
             return Phones.Start(out screen, false);
         }
 

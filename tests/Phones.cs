@@ -28,19 +28,27 @@ namespace Tests
         /// </summary>
         internal static Phone Start(out string screen, bool newPhone = true)
         {
-            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
             if (newPhone)
             {
-                foreach (string file in store.GetFileNames())
-                {
-                    store.DeleteFile(file);
-                }
+                EmptyStore();
                 Environment.SetEnvironmentVariable("SCORELOOP_STORE", Path.Combine(Directory.CreateTempSubdirectory("game-scores").FullName, "store.txt"));
                 SetTrial(true);
             }
             Phone phone = new Phone();
             screen = phone.Start();
             return phone;
+        }
+
+        /// <summary>
+        /// Empties the phone's isolated store: a new device to the leaderboard.
+        /// </summary>
+        internal static void EmptyStore()
+        {
+            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+            foreach (string file in store.GetFileNames())
+            {
+                store.DeleteFile(file);
+            }
         }
 
         /// <summary>
