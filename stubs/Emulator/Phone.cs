@@ -154,7 +154,7 @@ namespace Emulator
         /// </summary>
         private string Close()
         {
-            ((Page)app.RootFrame.Content).OnNavigatedFrom(new NavigationEventArgs(null, null));
+            ((Page)app.RootFrame.Content).OnNavigatedFrom(new NavigationEventArgs());
             PhoneApplicationService.Current.RaiseClosing();
             Closed = true;
             return "== closed ==\n" + Log();

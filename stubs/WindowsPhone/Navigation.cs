@@ -15,25 +15,10 @@ namespace System.Windows.Navigation
 {
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(object content, Uri uri)
-        {
-            Content = content;
-            Uri = uri;
-        }
-
-        public object Content { get; private set; }
-
-        public Uri Uri { get; private set; }
     }
 
     public class NavigationFailedEventArgs : EventArgs
     {
-        public NavigationFailedEventArgs(Uri uri)
-        {
-            Uri = uri;
-        }
-
-        public Uri Uri { get; private set; }
     }
 
     public sealed class NavigationService
@@ -87,7 +72,7 @@ namespace Microsoft.Phone.Controls
             {
                 if (NavigationFailed != null)
                 {
-                    NavigationFailed(this, new NavigationFailedEventArgs(source));
+                    NavigationFailed(this, new NavigationFailedEventArgs());
                 }
                 return false;
             }
@@ -98,19 +83,19 @@ namespace Microsoft.Phone.Controls
             {
                 backStack.Push(old);
             }
-            Show(old, page, source);
+            Show(old, page);
             return true;
         }
 
         public void GoBack()
         {
             Page page = backStack.Pop();
-            Show(Content as Page, page, new Uri("/" + page.GetType().Name + ".xaml", UriKind.Relative));
+            Show(Content as Page, page);
         }
 
-        private void Show(Page old, Page page, Uri source)
+        private void Show(Page old, Page page)
         {
-            NavigationEventArgs e = new NavigationEventArgs(page, source);
+            NavigationEventArgs e = new NavigationEventArgs();
             if (old != null)
             {
                 old.OnNavigatedFrom(e);
