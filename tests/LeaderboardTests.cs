@@ -1,7 +1,7 @@
 /*
  * The leaderboard page's jobs, as a user does them from the emulator: sign-in, score, rank and the
- * two lists; renaming; a second phone on the same leaderboard; a failed sign-in and its retry;
- * Back on the rename panel; a best score on the server above the phone's own.
+ * two lists; renaming; a second phone on the same leaderboard; a failed sign-in and its retry; a
+ * failed rank load and its retry; Back on the rename panel; a best score on the server above the phone's own.
  */
 using System;
 using System.IO;
@@ -98,6 +98,29 @@ namespace Tests
             Assert.DoesNotContain("btnAuth", screen);
             Assert.StartsWith("Player", Text(screen, "tbName"));
             Assert.Contains("tbRank: Rank: 1\n", screen);
+        }
+
+        [Fact]
+        public void FailedRankLoadOffersARetryThatLoadsTheRankAndBothLists()
+        {
+            string screen;
+            Phone phone = Phones.Start(out screen);
+            string folder = Path.GetDirectoryName(Environment.GetEnvironmentVariable("SCORELOOP_STORE"));
+            phone.Run("tap btnHiScore");
+            screen = phone.Run("wait 1");
+            Assert.Equal("Score submitted.", Text(screen, "tbStatus2"));
+            Directory.Move(folder, folder + "-away");
+            screen = phone.Run("wait 1");
+            Assert.Equal("Rank loading failed.", Text(screen, "tbStatus1"));
+            Assert.Contains("btnRank: Retry loading rank\n", screen);
+
+            Directory.Move(folder + "-away", folder);
+            phone.Run("tap btnRank");
+            screen = phone.Run("wait 1");
+            Assert.DoesNotContain("btnRank", screen);
+            Assert.Contains("tbRank: Rank: 1\n", screen);
+            string name = Text(screen, "tbName");
+            Assert.Contains("lb24\n  " + name + " 0\nAll time\nlbAll\n  " + name + " 0\n", screen);
         }
 
         [Fact]

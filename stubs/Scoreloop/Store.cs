@@ -25,7 +25,8 @@ namespace Scoreloop.CoreSocial.API
 
         /// <summary>
         /// Reads the store, runs work on it, writes it back and returns what the work returns.
-        /// Throws an IOException when the store cannot be read or written.
+        /// Throws an IOException when the store cannot be read or written, before the work runs
+        /// when its folder does not exist.
         /// </summary>
         public static Error Use(Func<Store, Error> work)
         {
@@ -33,6 +34,10 @@ namespace Scoreloop.CoreSocial.API
             if (string.IsNullOrEmpty(path))
             {
                 path = Path.Combine(Path.GetTempPath(), "scoreloop-store.txt");
+            }
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path))))
+            {
+                throw new DirectoryNotFoundException(path);
             }
             Store store = new Store();
             if (File.Exists(path))
