@@ -1,7 +1,8 @@
 /*
  * The leaderboard page's jobs, as a user does them from the emulator: sign-in, score, rank and the
  * two lists; renaming; a second phone on the same leaderboard; a failed sign-in and its retry; a
- * failed rank load and its retry; Back on the rename panel; a best score on the server above the phone's own.
+ * failed rank load and its retry; Back on the rename panel; a best score on the server above the
+ * phone's own.
  */
 using System;
 using System.IO;
