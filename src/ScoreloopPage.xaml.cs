@@ -6,7 +6,8 @@
  * SubmitHighscore, then Rank, and finally both leaderboard loads. A failure reveals a retry button
  * (btnAuth, btnSubmit or btnRank) that restarts the chain from that step. Progress messages scroll
  * through three status lines. Tapping the name opens a rename panel that Enter submits and Back
- * closes, and the possibly raised score is saved when the page is left.
+ * closes. When the page is left, the possibly raised score is saved and the client events are
+ * unhooked.
  */
 using System;
 using System.ComponentModel;
@@ -64,6 +65,8 @@ namespace Bye_Bye_Heroes
             // next time.
             IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
             settings[FHighscore] = highscore;
+            App.slClient.UnexpectedExceptionUnhandled -= slClient_UnexpectedExceptionUnhandled;
+            App.slClient.Session.Authenticated -= Session_Authenticated;
             base.OnNavigatedFrom(e);
         }
 
@@ -86,21 +89,26 @@ namespace Bye_Bye_Heroes
         {
             // Any exception the client does not handle is shown as the newest status line instead
             // of going further.
-            App.slClient.UnexpectedExceptionUnhandled += delegate(object sender, UnexpectedExceptionEventArgs e)
-            {
-                UpdateStatus(e.Exception.Message);
-            };
+            App.slClient.UnexpectedExceptionUnhandled += slClient_UnexpectedExceptionUnhandled;
 
             // Successful sign-in reaches OnAuthentication through this session event; Authenticate
-            // itself only calls it directly when the session was already signed in.
-            App.slClient.Session.Authenticated += delegate(object sender, SessionEventArgs e)
-            {
-                OnAuthentication();
-            };
+            // itself only calls it directly when the session was already signed in. Both handlers
+            // are removed in OnNavigatedFrom, so a later visit hooks the shared client only once.
+            App.slClient.Session.Authenticated += Session_Authenticated;
 
             // Loaded comes after OnNavigatedTo, so highscore is already loaded when submission can
             // start.
             Authenticate();
+        }
+
+        void slClient_UnexpectedExceptionUnhandled(object sender, UnexpectedExceptionEventArgs e)
+        {
+            UpdateStatus(e.Exception.Message);
+        }
+
+        void Session_Authenticated(object sender, SessionEventArgs e)
+        {
+            OnAuthentication();
         }
 
         /// <summary>
