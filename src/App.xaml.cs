@@ -284,9 +284,10 @@ namespace Bye_Bye_Heroes
                 throw new ArgumentNullException("serviceType");
             }
 
-            // The dictionary indexer throws KeyNotFoundException for a type that was never
-            // registered; it does not return null.
-            return services[serviceType];
+            // A type that was never registered gives null, as IServiceProvider callers expect.
+            object service;
+            services.TryGetValue(serviceType, out service);
+            return service;
         }
 
         public void RemoveService(Type serviceType)

@@ -2,7 +2,6 @@
  * The main menu's jobs, as a user does them from the emulator, and the app's service provider.
  */
 using System;
-using System.Collections.Generic;
 using System.Windows;
 using Bye_Bye_Heroes;
 using Emulator;
@@ -106,7 +105,7 @@ namespace Tests
             Assert.Throws<ArgumentException>(() => provider.AddService(typeof(IGraphicsDeviceService), "service"));
             provider.AddService(typeof(string), "service");
             Assert.Throws<ArgumentException>(() => provider.AddService(typeof(string), "again"));
-            Assert.Throws<KeyNotFoundException>(() => provider.GetService(typeof(int)));
+            Assert.Null(provider.GetService(typeof(int)));
         }
     }
 }
