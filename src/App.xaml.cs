@@ -212,8 +212,8 @@ namespace Bye_Bye_Heroes
         {
             Services = new AppServiceProvider();
             // Only lifetime objects implementing IGraphicsDeviceService are registered. If there
-            // are none, Services stays empty and a later lookup throws. If there are two, the
-            // second AddService throws on the duplicate key.
+            // are none, Services stays empty and the first content load throws. If there are two,
+            // the second AddService throws on the duplicate key.
             foreach (object obj in this.ApplicationLifetimeObjects)
             {
                 if (obj is IGraphicsDeviceService)

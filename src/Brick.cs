@@ -225,7 +225,7 @@ namespace Bye_Bye_Heroes
 
         private int upgrade { get; set; }
 
-        private float angel { get; set; }
+        private float angle { get; set; }
 
         private bool flashon { get; set; }
 
@@ -261,7 +261,7 @@ namespace Bye_Bye_Heroes
             tele = 0;
             upgrade = 0;
             
-            angel = 0;
+            angle = 0;
 
             flashon = false;
             flash = 0;
@@ -332,7 +332,7 @@ namespace Bye_Bye_Heroes
         
         public void Rotate()
         {
-            angel = 0;
+            angle = 0;
             mode = Mode.Rotate;
         }
         
@@ -484,13 +484,13 @@ namespace Bye_Bye_Heroes
             } else if (mode == Mode.Rotate) {
                 spriteBatch.Draw(texture,
                                  new Vector2(vector.X+40,vector.Y+80),null,
-                                 Color.White, angel,new Vector2(40, 80),1, 
+                                 Color.White, angle,new Vector2(40, 80),1, 
                                  SpriteEffects.None, 0);
-                angel += 0.3f;
+                angle += 0.3f;
                 // One full turn is about 2π radians. At 0.3 per frame that takes 21 frames, after
                 // which the tile returns to Default mode with angle 0.
-                if (angel >= 6.28f) {
-                    angel = 0;
+                if (angle >= 6.28f) {
+                    angle = 0;
                     mode = Mode.Default;
                 }
             } else {

@@ -413,9 +413,9 @@ namespace Bye_Bye_Heroes
                             }
                             else
                             {
-                                Brick saf = skip;
+                                Brick swap = skip;
                                 skip = next;
-                                next = saf;
+                                next = swap;
                                 skip.Move(V2Skip, 25);
                                 next.Move(V2Next, 25);
                             }
@@ -441,9 +441,9 @@ namespace Bye_Bye_Heroes
                                 }
                                 else
                                 {
-                                    Brick saf = skip2;
+                                    Brick swap = skip2;
                                     skip2 = next;
-                                    next = saf;
+                                    next = swap;
                                     skip2.Move(V2Skip2, 20);
                                     next.Move(V2Next, 20);
                                 }

@@ -85,7 +85,7 @@ namespace Bye_Bye_Heroes
             base.OnNavigatedTo(e);
         }
 
-        private void PhoneApplicationPage_Loaded(object sender1, RoutedEventArgs e1)
+        private void PhoneApplicationPage_Loaded(object sender, RoutedEventArgs e)
         {
             // Any exception the client does not handle is shown as the newest status line instead
             // of going further.
