@@ -11,22 +11,18 @@ using Scoreloop.CoreSocial.API.Model;
 namespace Scoreloop.CoreSocial.API
 {
     /// <summary>
-    /// Collects the game's identity and the dispatcher that a ScoreloopClient is built from.
+    /// Collects the dispatcher that a ScoreloopClient is built from.
     /// </summary>
     public class ConfigurationBuilder
     {
-        internal string GameName;
-        internal string GameId;
         internal DependencyObject Owner;
 
         /// <summary>
-        /// Keeps the game's name and id; the version, secret and currency are not needed here.
-        /// Nothing is checked.
+        /// The one store here serves only this game, so its identity is not needed. Nothing is
+        /// checked.
         /// </summary>
         public void SetGame(string name, int major, int minor, string id, string secret, string currency)
         {
-            GameName = name;
-            GameId = id;
         }
 
         /// <summary>

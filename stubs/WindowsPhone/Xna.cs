@@ -181,18 +181,12 @@ namespace Microsoft.Xna.Framework.Graphics
 
     public class Texture2D
     {
-        internal Texture2D(string name, int width, int height)
+        internal Texture2D(string name)
         {
             Name = name;
-            Width = width;
-            Height = height;
         }
 
-        public string Name { get; set; }
-
-        public int Width { get; private set; }
-
-        public int Height { get; private set; }
+        public string Name { get; private set; }
     }
 
     /// <summary>
@@ -269,21 +263,17 @@ namespace Microsoft.Xna.Framework.Graphics
     public class UIElementRenderer
     {
         private readonly UIElement element;
-        private readonly int width;
-        private readonly int height;
 
         public UIElementRenderer(UIElement rootElement, int textureWidth, int textureHeight)
         {
             element = rootElement;
-            width = textureWidth;
-            height = textureHeight;
         }
 
         public Texture2D Texture { get; private set; }
 
         public void Render()
         {
-            Texture = new Texture2D(element.GetType().Name, width, height);
+            Texture = new Texture2D(element.GetType().Name);
         }
     }
 }

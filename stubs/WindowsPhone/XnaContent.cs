@@ -55,9 +55,7 @@ namespace Microsoft.Xna.Framework.Content
             object asset;
             if (typeof(T) == typeof(Texture2D))
             {
-                // A PNG keeps its width and height big-endian at bytes 16 and 20.
-                byte[] png = File.ReadAllBytes(file);
-                asset = new Texture2D(assetName, ReadInt(png, 16), ReadInt(png, 20));
+                asset = new Texture2D(assetName);
             }
             else if (typeof(T) == typeof(SpriteFont))
             {
@@ -73,11 +71,6 @@ namespace Microsoft.Xna.Framework.Content
                 asset = new Song(assetName);
             }
             return (T)asset;
-        }
-
-        private static int ReadInt(byte[] bytes, int offset)
-        {
-            return bytes[offset] << 24 | bytes[offset + 1] << 16 | bytes[offset + 2] << 8 | bytes[offset + 3];
         }
     }
 }
